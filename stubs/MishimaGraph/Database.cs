@@ -89,22 +89,18 @@ public sealed class MishimaGraphLiveDatabase : IDisposable
 
     public Result TryRegisterLabel(string name, bool reloadReaders)
     {
-        var catalog = _committed.Catalog;
-        var appended = TryAppend(catalog.Labels, name, "label");
-        if (!appended.IsSuccess(out var labels, out var error))
-            return Result.Error(error);
-
-        return TrySave(_committed with { Catalog = catalog with { Labels = labels } }, reloadReaders);
+        var appended = TryAppend(_committed.Catalog.Labels, name, "label");
+        return appended.IsSuccess(out var labels, out var error)
+            ? TrySave(_committed with { Catalog = _committed.Catalog with { Labels = labels } }, reloadReaders)
+            : Result.Error(error);
     }
 
     public Result TryRegisterEdgeType(string name, bool reloadReaders)
     {
-        var catalog = _committed.Catalog;
-        var appended = TryAppend(catalog.EdgeTypes, name, "edge type");
-        if (!appended.IsSuccess(out var edgeTypes, out var error))
-            return Result.Error(error);
-
-        return TrySave(_committed with { Catalog = catalog with { EdgeTypes = edgeTypes } }, reloadReaders);
+        var appended = TryAppend(_committed.Catalog.EdgeTypes, name, "edge type");
+        return appended.IsSuccess(out var edgeTypes, out var error)
+            ? TrySave(_committed with { Catalog = _committed.Catalog with { EdgeTypes = edgeTypes } }, reloadReaders)
+            : Result.Error(error);
     }
 
     public Result<ulong> TryBeginTxn()
