@@ -128,11 +128,11 @@ public sealed class MishimaGraphSession : IGraphSession
         var alive = EnsureNotDisposed();
         if (!alive.IsSuccess()) return Result.Error<ulong>(Map(alive));
 
-        var edgeTypeId = ResolveEdgeTypeId(edgeTypeName);
-        if (!edgeTypeId.IsSuccess(out var edgeType, out var resolveError))
+        var edgeTypeIdResult = ResolveEdgeTypeId(edgeTypeName);
+        if (!edgeTypeIdResult.IsSuccess(out var edgeTypeId, out var resolveError))
             return Result.Error<ulong>(resolveError);
 
-        return RunAutoTxn(txnId => _database.TryUpsertEdge(txnId, sourceVertexId, targetVertexId, edgeType));
+        return RunAutoTxn(txnId => _database.TryUpsertEdge(txnId, sourceVertexId, targetVertexId, edgeTypeId));
     }
 
     public Result<ulong> DeleteEdge(ulong sourceVertexId, ulong targetVertexId, string edgeTypeName)
@@ -140,11 +140,11 @@ public sealed class MishimaGraphSession : IGraphSession
         var alive = EnsureNotDisposed();
         if (!alive.IsSuccess()) return Result.Error<ulong>(Map(alive));
 
-        var edgeTypeId = ResolveEdgeTypeId(edgeTypeName);
-        if (!edgeTypeId.IsSuccess(out var edgeType, out var resolveError))
+        var edgeTypeIdResult = ResolveEdgeTypeId(edgeTypeName);
+        if (!edgeTypeIdResult.IsSuccess(out var edgeTypeId, out var resolveError))
             return Result.Error<ulong>(resolveError);
 
-        return RunAutoTxn(txnId => _database.TryDeleteEdge(txnId, sourceVertexId, targetVertexId, edgeType));
+        return RunAutoTxn(txnId => _database.TryDeleteEdge(txnId, sourceVertexId, targetVertexId, edgeTypeId));
     }
 
     public Result<GraphEdge> GetEdge(ulong sourceVertexId, ulong targetVertexId, string edgeTypeName)
@@ -158,11 +158,11 @@ public sealed class MishimaGraphSession : IGraphSession
         if (!name.IsSuccess(out var typeName, out var nameError))
             return Result.Error<GraphEdge>(nameError);
 
-        var edgeTypeId = ResolveEdgeTypeId(typeName);
-        if (!edgeTypeId.IsSuccess(out var edgeType, out var resolveError))
+        var edgeTypeIdResult = ResolveEdgeTypeId(typeName);
+        if (!edgeTypeIdResult.IsSuccess(out var edgeTypeId, out var resolveError))
             return Result.Error<GraphEdge>(resolveError);
 
-        var read = _database.TryReadEdge(sourceVertexId, targetVertexId, edgeType);
+        var read = _database.TryReadEdge(sourceVertexId, targetVertexId, edgeTypeId);
         // A failed read with no attached error is treated as absence and reported as not found.
         if (!read.IsSuccess(out _, out var readError))
             return Result.Error<GraphEdge>(readError is null
